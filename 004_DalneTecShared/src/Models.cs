@@ -36,3 +36,10 @@ public sealed record BuildManifest(
     ClientPreparation? Preparation = null);
 
 public sealed record SignedEnvelope(string Payload, string Signature);
+
+public sealed record LauncherRelease(
+    string Version,
+    long Sequence,
+    DateTimeOffset ExpiresAt,
+    ManagedFile[] Files,
+    string Executable);

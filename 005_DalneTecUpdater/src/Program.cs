@@ -1,5 +1,6 @@
 using DalneTec.Downloads;
 using DalneTec.Shared;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -118,5 +119,41 @@ public sealed class UpdateEngine(BuildInstaller downloads)
         SafePath.AssertNoLinks(temporary);
         File.Copy(previous, temporary, true);
         File.Move(temporary, marker, true);
+    }
+}
+
+/// <summary>
+/// The updater's start: first install from the package folder, staging of a signed release, or
+/// rollback to the previous launcher.
+/// </summary>
+public static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        try
+        {
+            if (args.Length == 0 && (args = await FirstInstall.PrepareAsync() ?? []).Length == 0) return 0;
+            string executable;
+            if (args is ["--rollback", var root])
+            {
+                UpdateEngine.Rollback(root);
+                using var current = JsonDocument.Parse(await File.ReadAllTextAsync(SafePath.Under(root, "current.json")));
+                executable = SafePath.Under(root, "versions/" + current.RootElement.GetProperty("version").GetString() + "/" + current.RootElement.GetProperty("executable").GetString());
+            }
+            else
+            {
+                using var http = new HttpClient(DevelopmentTls.Handler(args[0], args.Length > 6 ? args[6] : null));
+                var envelope = await http.GetFromJsonAsync<SignedEnvelope>(args[0], Wire.Json) ?? throw new InvalidDataException("Нет подписанного выпуска");
+                var release = ManifestSigner.Verify<LauncherRelease>(envelope, await File.ReadAllTextAsync(args[1]));
+                executable = await new UpdateEngine(new BuildInstaller(http, new HashSet<string> { args[5] })).StageAsync(release, args[2], long.Parse(args[3]), CancellationToken.None);
+            }
+            Process.Start(new ProcessStartInfo(executable) { UseShellExecute = false });
+            return 0;
+        }
+        catch (Exception e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
     }
 }
