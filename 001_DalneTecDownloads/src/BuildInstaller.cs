@@ -123,6 +123,8 @@ public sealed class BuildInstaller(HttpClient http, IReadOnlySet<string> downloa
             await output.FlushAsync(ct);
         }
         if (!(await MatchesAsync(partial, file, ct))) { File.Delete(partial); throw new CryptographicException("Download SHA-256 mismatch"); }
+        // Downloaded programs (a Java runtime, the launcher) must be startable outside Windows too.
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(partial, File.GetUnixFileMode(partial) | UnixFileMode.UserExecute);
     }
     public static async Task<bool> MatchesAsync(string path, ManagedFile file, CancellationToken ct) {
         SafePath.AssertNoLinks(path);

@@ -31,7 +31,7 @@ public class SharedTests
     public void SignedManifestRoundTripsAndRefusesTampering()
     {
         var (privatePem, publicPem) = TestData.NewKey();
-        var manifest = TestData.Manifest(TestData.Basic);
+        var manifest = TestData.Manifest(TestData.Entries(TestData.Basic()));
         var envelope = ManifestSigner.Sign(manifest, privatePem);
         var read = ManifestSigner.Verify<BuildManifest>(envelope, publicPem);
         Assert.Equal(manifest.Version, read.Version);
@@ -48,7 +48,7 @@ public class SharedTests
     [MemberData(nameof(Refusals))]
     public void ManifestRulesRefuse(string fault)
     {
-        var valid = TestData.Manifest(TestData.Basic);
+        var valid = TestData.Manifest(TestData.Entries(TestData.Basic()));
         ManifestRules.Validate(valid, DateTimeOffset.UtcNow);
         var manifest = fault switch
         {
