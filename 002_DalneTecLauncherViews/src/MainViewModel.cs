@@ -54,7 +54,8 @@ public partial class MainViewModel : ObservableObject
         string? development = settings.RootElement.TryGetProperty("developmentTlsRoot", out var root) && !string.IsNullOrEmpty(root.GetString()) ? SafePath.Under(source, root.GetString()!) : null;
         publicKey = File.ReadAllText(SafePath.Under(source, "config/manifest-public.pem"));
         http = new HttpClient(DevelopmentTls.Handler(address, development));
-        if (File.Exists(SafePath.Under(Data, "background.png"))) LoadCustomBackground(SafePath.Under(Data, "background.png"), persist: false);
+        var saved = SafePath.Under(Data, "background.png");
+        if (File.Exists(saved)) LoadCustomBackground(saved, persist: false);
         _ = LoadAsync();
     }
 

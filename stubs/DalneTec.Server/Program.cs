@@ -49,8 +49,11 @@ public static class StandIn
 
         app.MapGet("api/updates", () => Results.Json(ManifestSigner.Sign(new LauncherRelease(version, sequence, DateTimeOffset.UtcNow.AddDays(1),
             Files(package, [""], endpoint + "files/launcher/", []), "DalneTec.Launcher.exe"), signing), Wire.Json));
-        app.MapGet("api/projects", () => Results.Json(projects().Select(p => (p, s: Source(p!))).Select(x => new
-            { project = x.p, name = x.s.Name, cover = x.s.Cover is null ? null : "files/builds/" + x.s.Cover, host = x.s.Host, port = x.s.Port }), Wire.Json));
+        app.MapGet("api/projects", () => Results.Json(projects().Select(p =>
+        {
+            var s = Source(p!);
+            return new { project = p, name = s.Name, cover = s.Cover is null ? null : "files/builds/" + s.Cover, host = s.Host, port = s.Port };
+        }), Wire.Json));
         app.MapGet("api/news", () => Results.Json(JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(Path.Combine(builds, "news.json"))), Wire.Json));
         app.MapGet("api/builds/{project}", (string project) =>
         {
