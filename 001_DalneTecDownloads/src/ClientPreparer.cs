@@ -23,40 +23,48 @@ public static class ClientPreparer
             if (!await BuildInstaller.MatchesAsync(SafePath.Under(root, input.Path), input, ct)) throw new InvalidDataException("Installer input failed integrity check");
         var stage = SafePath.Under(root, ".mng-prepare-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(stage);
-        // Only versions/ and libraries/ entries are copied into the stage; other inputs stay in
-        // root and are read from there.
-        foreach (var input in manifest.Files.Where(f => !f.Derived && (f.Path.StartsWith("versions/") || f.Path.StartsWith("libraries/"))))
+        // The stage is removed whether the run succeeds, fails or is cancelled.
+        try
         {
-            var target = SafePath.Under(stage, input.Path);
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(SafePath.Under(root, input.Path), target);
+            // Only versions/ and libraries/ entries are copied into the stage; other inputs stay in
+            // root and are read from there.
+            foreach (var input in manifest.Files.Where(f => !f.Derived && (f.Path.StartsWith("versions/") || f.Path.StartsWith("libraries/"))))
+            {
+                var target = SafePath.Under(stage, input.Path);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.Copy(SafePath.Under(root, input.Path), target);
+            }
+            var version = SafePath.Under(stage, "versions/" + manifest.MinecraftVersion);
+            var json = SafePath.Under(version, "version.json");
+            // The installer looks for <version>.json and <version>.jar, so the downloaded names are
+            // copied over to those.
+            if (File.Exists(json)) File.Copy(json, SafePath.Under(version, manifest.MinecraftVersion + ".json"), true);
+            var jar = SafePath.Under(version, "client.jar");
+            if (File.Exists(jar)) File.Copy(jar, SafePath.Under(version, manifest.MinecraftVersion + ".jar"), true);
+            await File.WriteAllTextAsync(SafePath.Under(stage, "launcher_profiles.json"), "{\"profiles\":{},\"version\":3}", ct);
+            var start = new ProcessStartInfo(SafePath.Under(root, manifest.Launch.JavaPath)){UseShellExecute=false,WorkingDirectory=stage,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true};
+            foreach (var arg in new[]{"-jar", SafePath.Under(root, recipe.InstallerPath), "--installClient", stage}) start.ArgumentList.Add(arg);
+            using var process = Process.Start(start) ?? throw new IOException("Client installer failed to start");
+            // Both streams are drained while waiting so a full pipe cannot stall the installer.
+            var output = process.StandardOutput.ReadToEndAsync(ct);
+            var error = process.StandardError.ReadToEndAsync(ct);
+            // On timeout or cancellation the whole process tree is killed before rethrowing.
+            try { await process.WaitForExitAsync(ct).WaitAsync(TimeSpan.FromMinutes(20), ct); } catch { if (!process.HasExited) process.Kill(true); throw; }
+            await output; await error;
+            if (process.ExitCode != 0) throw new InvalidDataException("Official client installer failed. Retry with an available official repository.");
+            foreach (var file in manifest.Files.Where(f => f.Derived))
+            {
+                var source = SafePath.Under(stage, file.Path);
+                // A single mismatch stops the run; files already moved stay in root.
+                if (!await BuildInstaller.MatchesAsync(source, file, ct)) throw new InvalidDataException("Generated file is different from the signed build: " + file.Path);
+                var target = SafePath.Under(root, file.Path);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.Move(source, target, true);
+            }
         }
-        var version = SafePath.Under(stage, "versions/" + manifest.MinecraftVersion);
-        var json = SafePath.Under(version, "version.json");
-        // The installer looks for <version>.json and <version>.jar, so the downloaded names are
-        // copied over to those.
-        if (File.Exists(json)) File.Copy(json, SafePath.Under(version, manifest.MinecraftVersion + ".json"), true);
-        var jar = SafePath.Under(version, "client.jar");
-        if (File.Exists(jar)) File.Copy(jar, SafePath.Under(version, manifest.MinecraftVersion + ".jar"), true);
-        await File.WriteAllTextAsync(SafePath.Under(stage, "launcher_profiles.json"), "{\"profiles\":{},\"version\":3}", ct);
-        var start = new ProcessStartInfo(SafePath.Under(root, manifest.Launch.JavaPath)){UseShellExecute=false,WorkingDirectory=stage,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true};
-        foreach (var arg in new[]{"-jar", SafePath.Under(root, recipe.InstallerPath), "--installClient", stage}) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start) ?? throw new IOException("Client installer failed to start");
-        // Both streams are drained while waiting so a full pipe cannot stall the installer.
-        var output = process.StandardOutput.ReadToEndAsync(ct);
-        var error = process.StandardError.ReadToEndAsync(ct);
-        // On timeout or cancellation the whole process tree is killed before rethrowing.
-        try { await process.WaitForExitAsync(ct).WaitAsync(TimeSpan.FromMinutes(20), ct); } catch { if (!process.HasExited) process.Kill(true); throw; }
-        await output; await error;
-        if (process.ExitCode != 0) throw new InvalidDataException("Official client installer failed. Retry with an available official repository.");
-        foreach (var file in manifest.Files.Where(f => f.Derived))
+        finally
         {
-            var source = SafePath.Under(stage, file.Path);
-            // A single mismatch stops the run; files already moved stay in root.
-            if (!await BuildInstaller.MatchesAsync(source, file, ct)) throw new InvalidDataException("Generated file is different from the signed build: " + file.Path);
-            var target = SafePath.Under(root, file.Path);
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Move(source, target, true);
+            Directory.Delete(stage, true);
         }
     }
 }

@@ -84,7 +84,8 @@ public sealed class GameRunner
             // before it exits.
             var err = java.StandardError.ReadToEndAsync(ct);
             var output = java.StandardOutput.ReadToEndAsync(ct);
-            await java.WaitForExitAsync(ct).WaitAsync(TimeSpan.FromSeconds(15), ct);
+            // On timeout or cancellation the probe is killed before rethrowing.
+            try { await java.WaitForExitAsync(ct).WaitAsync(TimeSpan.FromSeconds(15), ct); } catch { if (!java.HasExited) java.Kill(true); throw; }
             var text = await err + await output;
             var match = Regex.Match(text, "version \"([0-9]+)(?:\\.([0-9]+))?");
             var major = match.Success ? int.Parse(match.Groups[1].Value) : 0;

@@ -46,11 +46,13 @@ public static class FirstInstall
         // With no current.json the installed sequence counts as 0, so any release with sequence 1
         // or more proceeds.
         long current = 0;
+        string? active = null;
         string pointer = SafePath.Under(root, "current.json");
         if (File.Exists(pointer))
         {
             using var currentDocument = JsonDocument.Parse(await File.ReadAllTextAsync(pointer));
             current = currentDocument.RootElement.GetProperty("sequence").GetInt64();
+            active = currentDocument.RootElement.GetProperty("version").GetString();
         }
         // Equal sequences fall through to the check-and-launch path below; only a strictly lower
         // release is refused.
@@ -84,9 +86,9 @@ public static class FirstInstall
         foreach (var file in release.Files)
         {
             string incoming = SafePath.Under(source, file.Path);
-            // Only package files whose size and hash already match are copied; the rest are left
-            // for the staging step to download.
-            if (await BuildInstaller.MatchesAsync(incoming, file, CancellationToken.None))
+            // Only package files whose size and hash already match are copied, and never into the
+            // active version's folder; the rest are left for the staging step to download.
+            if (active != release.Version && await BuildInstaller.MatchesAsync(incoming, file, CancellationToken.None))
             {
                 string target = SafePath.Under(directory, file.Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);

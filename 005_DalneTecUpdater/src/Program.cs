@@ -32,6 +32,9 @@ public sealed class UpdateEngine(BuildInstaller downloads)
         await using var processLock = new FileStream(SafePath.Under(root, ".update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         string directory = SafePath.Under(root, "versions/" + release.Version);
         Directory.CreateDirectory(directory);
+        // A release that reuses the active version may not change that folder in place.
+        string active = SafePath.Under(root, "current.json");
+        bool inPlace = File.Exists(active) && JsonDocument.Parse(await File.ReadAllTextAsync(active, ct)).RootElement.GetProperty("version").GetString() == release.Version;
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in release.Files)
         {
@@ -72,6 +75,7 @@ public sealed class UpdateEngine(BuildInstaller downloads)
             string target = SafePath.Under(directory, file.Path);
             if (!await BuildInstaller.MatchesAsync(target, file, ct))
             {
+                if (inPlace) throw new InvalidDataException("Update would change the active launcher version");
                 string temp = target + ".part";
                 await downloads.DownloadAsync(file, temp, ct);
                 SafePath.AssertNoLinks(target);

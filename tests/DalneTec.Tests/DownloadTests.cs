@@ -86,5 +86,6 @@ public class DownloadTests
         if (accepted) await install;
         else Assert.Contains("different from the signed build", (await Assert.ThrowsAsync<InvalidDataException>(() => install)).Message);
         Assert.Equal(accepted, File.Exists(Path.Combine(root, "libraries/forge/forge.json")));
+        Assert.Empty(Directory.GetDirectories(root, ".mng-prepare-*"));
     }
 }

@@ -79,6 +79,17 @@ public sealed class UpdaterTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ChangedReleaseOfActiveVersionLeavesItUntouched()
+    {
+        WriteLauncher("second");
+        await Serve(new Uri(server.Urls.First()).Port, "1.0.0", 2);
+        foreach (var source in new[] { Path.Combine(root, "versions/1.0.0"), package })
+            Assert.Equal(1, await Program.Main((await FirstInstall.PrepareAsync(root, source))!));
+        Assert.Contains("first", File.ReadAllText(Path.Combine(root, "versions/1.0.0/DalneTec.Launcher.exe")));
+        Assert.Equal(1, JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "current.json"))).RootElement.GetProperty("sequence").GetInt64());
+    }
+
+    [Fact]
     public async Task RollbackStartsPreviousLauncher()
     {
         await UpdateAsync();
