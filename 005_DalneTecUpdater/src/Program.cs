@@ -33,8 +33,8 @@ public sealed class UpdateEngine(BuildInstaller downloads)
         string directory = SafePath.Under(root, "versions/" + release.Version);
         Directory.CreateDirectory(directory);
         // A release that reuses the active version may not change that folder in place.
-        string active = SafePath.Under(root, "current.json");
-        bool inPlace = File.Exists(active) && JsonDocument.Parse(await File.ReadAllTextAsync(active, ct)).RootElement.GetProperty("version").GetString() == release.Version;
+        string marker = SafePath.Under(root, "current.json");
+        bool inPlace = File.Exists(marker) && JsonDocument.Parse(await File.ReadAllTextAsync(marker, ct)).RootElement.GetProperty("version").GetString() == release.Version;
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in release.Files)
         {
@@ -94,7 +94,6 @@ public sealed class UpdateEngine(BuildInstaller downloads)
         }
         // previous.json is written via a temporary file and rename so Rollback never reads a
         // half-written copy.
-        string marker = SafePath.Under(root, "current.json");
         if (File.Exists(marker))
         {
             string previous = SafePath.Under(root, "previous.json");
