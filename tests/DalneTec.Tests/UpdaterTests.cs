@@ -41,6 +41,7 @@ public sealed class UpdaterTests : IAsyncLifetime
         File.WriteAllText(Path.Combine(package, "DalneTec.Updater.dll"), "updater");
         await Serve(0, "1.0.0", 1);
         Assert.Equal(0, await Program.Main((await FirstInstall.PrepareAsync(root, package))!));
+        await Started(1);
     }
 
     public async Task DisposeAsync() => await server.DisposeAsync();
@@ -50,6 +51,7 @@ public sealed class UpdaterTests : IAsyncLifetime
         WriteLauncher("second");
         await Serve(new Uri(server.Urls.First()).Port, "1.1.0", 2);
         Assert.Equal(0, await Program.Main((await FirstInstall.PrepareAsync(root, Path.Combine(root, "versions/1.0.0")))!));
+        await Started(2); // the launchers append in the order they start
     }
 
     [Fact]
