@@ -96,7 +96,7 @@ public class LauncherTests(LauncherFixture fixture) : IClassFixture<LauncherFixt
 
         var game = Path.Combine(fixture.Config, "DalneTec/games", project);
         var launched = Path.Combine(game, "launched.txt");
-        for (var i = 0; i < 100 && !File.Exists(launched); i++) await Task.Delay(50);
+        for (var i = 0; i < 100 && !(File.Exists(launched) && new FileInfo(launched).Length > 0); i++) await Task.Delay(50);
         Assert.Contains("renderDistance:12", File.ReadAllLines(Path.Combine(game, "options.txt")));
         Assert.Equal(["Player", "localhost", port], File.ReadAllLines(launched).Where(a => a is "Player" or "localhost" || a == port));
         Assert.Equal(project == "modded", File.Exists(Path.Combine(game, "libraries/net/minecraftforge/forge/1.12.2/forge-1.12.2.json")));
