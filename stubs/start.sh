@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 package=${PACKAGE:-package} port=${PORT:-5443} version=${VERSION:-1.0.0} sequence=${SEQUENCE:-1}
-dotnet publish 005_DalneTecUpdater -c Release -o "$package"
-dotnet publish 002_DalneTecLauncherViews -c Release -o "$package"
+dotnet publish DalneTec.Updater -c Release -o "$package"
+dotnet publish DalneTec.Launcher -c Release -o "$package"
 cp "$package/DalneTec.Launcher" "$package/DalneTec.Launcher.exe"
 exec dotnet run --project stubs/DalneTec.Server -c Release -- "$package" stubs/builds stubs/DalneTec.Server/data "$port" "$version" "$sequence"
