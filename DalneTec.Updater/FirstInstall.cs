@@ -66,8 +66,7 @@ public static class FirstInstall
         // launching so a damaged install is not started.
         if (current == release.Sequence)
         {
-            using var installed = JsonDocument.Parse(await File.ReadAllTextAsync(pointer));
-            if (installed.RootElement.GetProperty("version").GetString() != release.Version)
+            if (active != release.Version)
             {
                 throw new InvalidDataException("Версия установки отличается");
             }
