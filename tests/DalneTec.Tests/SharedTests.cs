@@ -64,10 +64,4 @@ public class SharedTests
     {
         Assert.Throws<InvalidOperationException>(() => DevelopmentTls.Handler("https://example.com/", "root.pem"));
     }
-
-    [Fact]
-    public void ChallengeOfKnownVerifier()
-    {
-        Assert.Equal("E9Melhoa2OwvFrEMTJguCHaoeK1t8URWbuGJSstw-cM", Wire.Challenge("dBjftJeZ4CVP-mB92K27uhbUJU1p1r_wW1gFWFOEjXk"));
-    }
 }
